@@ -48,12 +48,17 @@ namespace PelnoVio.Launcher
                         // If parsing fails, the -1 default stays, but the value is still skipped.
                         if (next != null) { long fb; if (long.TryParse(next, System.Globalization.NumberStyles.Any, CultureInfo.InvariantCulture, out fb)) o.FreeBytesOverride = fb; i++; }
                         break;
-                    case "--auto": o.AutoInstall = true; break;
+                    // --auto installs without questions and also keeps fatal errors out of message boxes.
+                    case "--auto": o.AutoInstall = true; o.Auto = true; break;
+                    case "--auto-install": o.AutoInstall = true; break;
+                    case "--check": o.Check = true; break;
+                    case "--install": case "--install-auto": o.Install = true; break;
+                    case "--status-only": o.StatusOnly = true; break;
                     case "--no-shortcut": o.NoShortcut = true; break;
                     case "--keep-cache": o.KeepCache = true; break;
                     case "--self-update-now": o.SelfUpdateNow = true; break;
                     case "--skip-scan": o.SkipScan = true; break;
-                    case "--screen": if (next != null) { ParseSize(next, out o.ScreenW, out o.ScreenH); i++; } break;
+                    case "--screen": if (next != null) { o.ScreenText = next; ParseSize(next, out o.ScreenW, out o.ScreenH); i++; } break;
                     case "--fullscreen": o.Fullscreen = true; break;
                     case "--shot": if (next != null) { o.ShotPath = next; i++; } break;
                     case "--click": if (next != null) { o.ClickSel = next; i++; } break;
@@ -61,7 +66,7 @@ namespace PelnoVio.Launcher
                         if (next != null) { int sd; if (int.TryParse(next, out sd)) { o.ShotDelayMs = sd; i++; } }
                         break;
                     case "--size": if (next != null) { ParseSize(next, out o.SizeW, out o.SizeH); i++; } break;
-                    case "--uiscale":
+                    case "--uiscale": case "--scale":
                         // Invariant culture keeps "1.5" a decimal even where the locale uses a
                         // comma. A value that fails to parse leaves -1, which means scale by DPI
                         // and screen.
@@ -78,6 +83,10 @@ namespace PelnoVio.Launcher
                     case "--launch-timeout": if (next != null) { int lt; if (int.TryParse(next, out lt) && lt > 0) { o.LaunchTimeoutMs = lt * 1000; i++; } } break;
                     case "--gfx-variant": if (next != null) { o.GfxVariant = next; i++; } break;
                     case "--diag-only": o.DiagOnly = true; break;
+                    case "/?": case "-?": case "--help": case "-h":
+                        // Help ends the process immediately, before the log is opened or any
+                        // window is created.
+                        PrintHelp(); Environment.Exit(0); break;
                 }
             }
             return o;
@@ -102,6 +111,42 @@ namespace PelnoVio.Launcher
         public bool NoGfxFix;
         public string GfxVariant;
         public bool DiagOnly;
+        public bool Check, Auto, Install, StatusOnly;
+        public string ScreenText = "";        // --screen 1280x800 | 1280x800+45
+
+        static void PrintHelp()
+        {
+            Program.PrepareConsole();
+            Console.WriteLine("Своя Культура — PLAY.EXAMPLE / RO");
+            Console.WriteLine("Запуск без ключей — обычный лаунчер.");
+            Console.WriteLine("Ключи:");
+            Console.WriteLine("  --check              проверить доступность сервера и выйти (код 0/1)");
+            Console.WriteLine("  --install / --auto   установить клиент без окна и сразу запустить игру");
+            Console.WriteLine("  --client <папка>     указать папку уже установленного клиента РО");
+            Console.WriteLine("  --use-existing       при установке использовать найденный клиент (из памяти)");
+            Console.WriteLine("  --auto-install       поиск найденного клиента и установка без участия");
+            Console.WriteLine("  --skip-scan          не искать существующий клиент (полная установка)");
+            Console.WriteLine("  --source <URL>       взять последнюю версию (information/download.json) с указанного сайта");
+            Console.WriteLine("  --manifest <URL>     манифест обновлений компонентов");
+            Console.WriteLine("  --status <URL>       данные mstatus");
+            Console.WriteLine("  --screen WxH[+N]     вшить в client.exe экран WxH (смещение N) и выйти");
+            Console.WriteLine("  --scale <число>      масштаб интерфейса (1.25 = 125%)");
+            Console.WriteLine("  --size <WxH>         размер окна лаунчера в пикселях");
+            Console.WriteLine("  --fullscreen         при авто-настройке включить полноэкранный режим");
+            Console.WriteLine("  --no-shortcut        не создавать ярлык на рабочем столе");
+            Console.WriteLine("  --keep-cache         не удалять скачанный архив после распаковки");
+            Console.WriteLine("  --dir <папка>        папка установки игры");
+            Console.WriteLine("  --offline            не обращаться к сайту игры");
+            Console.WriteLine("  --free-bytes <байт>  подменить свободное место на диске (для тестов)");
+            Console.WriteLine("  --play               сразу запустить игру; --play-report <файл> — отчёт о запуске");
+            Console.WriteLine("  --gfx-variant <имя>  графический вариант; --no-gfx-fix — без автонастройки графики");
+            Console.WriteLine("  --launch-timeout <с> сколько ждать окна игры");
+            Console.WriteLine("  --self-update-now    проверить и поставить обновление лаунчера и выйти");
+            Console.WriteLine("  --diag-only          собрать диагностику и выйти");
+            Console.WriteLine("  --shot <png> [--click <селектор>] [--shot-delay <мс>]  снимок окна");
+            Console.WriteLine("  --log <файл>         куда писать журнал");
+            Console.WriteLine("Журнал: %APPDATA%\\PelnoVio\\launcher.log");
+        }
 
         /// <summary>
         /// Accepts "1920x1080", "1920*1080" or the Cyrillic Х, since the text is lowercased before

@@ -10,7 +10,7 @@ namespace PelnoVio.Launcher
     /// Лаунчер: ставит клиент игры, проверяет обновления и сам обновляется.
     /// Параметры командной строки смотри в Options.Parse.
     /// </summary>
-    static class Program
+    static partial class Program
     {
         public const string BuildDate = "25.11.2026";
 
@@ -48,6 +48,7 @@ namespace PelnoVio.Launcher
                 : opt.LogPath;
             Log.Init(logPath);
             Log.Info("лаунчер v" + Version + " (сборка " + BuildDate + "), аргументы: " + string.Join(" ", args));
+            Log.Info("Windows " + Environment.OSVersion + ", .NET " + Environment.Version);
 
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
@@ -81,16 +82,45 @@ namespace PelnoVio.Launcher
                     return;
                 }
 
+                // Both --check and --install run without a window. --auto alone does not take this
+                // branch; it only silences the fatal message box.
+                if (opt.Check || opt.Install)
+                {
+                    // Set the console up before the headless runner prints anything, so every line
+                    // it writes ends in CRLF.
+                    PrepareConsole();
+                    string line;
+                    // The runner's exit code becomes the process exit code (0 or 1 for --check),
+                    // so scripts and scheduled maintenance jobs can test it.
+                    Environment.ExitCode = HeadlessRunner.Run(opt, out line);
+                    return;
+                }
+
+                // Режим масштабирования задаётся явным вызовом — до первого создания формы.
+                RuntimeConfig.TrySetProcessPerMonitorDpiAwareV2();
+                Log.Info("масштабирование: PerMonitorV2 (манифест/конфиг + явный вызов)");
                 // Интерфейс по умолчанию — WebForm (WebView2); SK_LEGACY_UI=1 включает WinForms-интерфейс.
                 if (Environment.GetEnvironmentVariable("SK_LEGACY_UI") == "1")
-                    Application.Run(new MainForm(opt));
+                    using (MainForm form = new MainForm(opt))
+                    {
+                        Application.Run(form);
+                    }
                 else
                     Application.Run(new WebForm(opt));
                 Log.Info("Application.Run завершился");
             }
+            catch (LauncherException lex)
+            {
+                Log.Error("Фатальная ошибка: " + lex.Message + (lex.Hint != null ? " | " + lex.Hint : ""));
+                // lex.ToString() carries the stack trace and the inner exception into the dialog,
+                // not just the message.
+                ShowFatal(lex.ToString(), opt);
+                Environment.ExitCode = 1;
+            }
             catch (Exception ex)
             {
                 Log.Error("необработанная ошибка: " + ex);
+                ShowFatal(ex.ToString(), opt);
                 Environment.ExitCode = 1;
             }
         }
