@@ -1857,9 +1857,7 @@ namespace PelnoVio.Launcher
                 SetPhase(Phase.Configuring);
                 SetOp("Секунду, настраиваем", "прописываем адрес сервера…");
                 Installer.WriteClientInfo(installDir);
-                // The second value recorded here is the archive path returned by PrepareArchive,
-                // not a sha.
-                Installer.SetManifestClient(installDir, used.Name, archivePath, used.Bytes);
+                Installer.SetManifestClient(installDir, used.Name, used.Sha256, used.Bytes);
                 Installer.SetManifestServer(installDir);
                 if (manifest != null)
                     foreach (ComponentInfo c in manifest.Components)
