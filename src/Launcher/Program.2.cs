@@ -50,8 +50,6 @@ namespace PelnoVio.Launcher
             Log.Info("лаунчер v" + Version + " (сборка " + BuildDate + "), аргументы: " + string.Join(" ", args));
             Log.Info("Windows " + Environment.OSVersion + ", .NET " + Environment.Version);
 
-            Application.EnableVisualStyles();
-            Application.SetCompatibleTextRenderingDefault(false);
             // CatchException sends UI-thread exceptions to OnThreadException, so the window keeps
             // running instead of the process ending.
             Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
@@ -96,6 +94,9 @@ namespace PelnoVio.Launcher
                     return;
                 }
 
+                // Visual styles come after the headless modes: those never create a window.
+                Application.EnableVisualStyles();
+                Application.SetCompatibleTextRenderingDefault(false);
                 // Режим масштабирования задаётся явным вызовом — до первого создания формы.
                 RuntimeConfig.TrySetProcessPerMonitorDpiAwareV2();
                 Log.Info("масштабирование: PerMonitorV2 (манифест/конфиг + явный вызов)");
