@@ -1,0 +1,34 @@
+using System;
+
+namespace PelnoVio.Launcher4 {
+	/// <summary>
+	/// Файлы в папке клиента, которые обновление не качает, не заменяет и не удаляет: настройки
+	/// игрока (savedata\OptionInfo.lua и маркер версии), Ragexe.exe (его подставляет ClientExe из
+	/// files\), служебные файлы лаунчера, папка бота, бэкапы savedata и скриншоты.
+	/// </summary>
+	public static class Protection {
+		static readonly string[] Files = {
+			"savedata\\OptionInfo.lua",
+			"savedata\\" + ClientSettings.MarkerName,
+			ClientExe.TargetRel,
+			".launcher-state.json",
+			".launcher-etags.json",
+			".launcher-release.json"
+		};
+
+		/// <summary>Начала путей: папки целиком (bot\, screenshot\) и savedata-backup-*.</summary>
+		static readonly string[] Prefixes = {
+			"bot\\",
+			"screenshot\\",
+			"savedata-backup-"
+		};
+
+		/// <summary>Путь относительно папки клиента; слеши и регистр не важны.</summary>
+		public static bool IsProtected(string relPath) {
+			string p = (relPath ?? "").Replace('/', '\\').TrimStart('\\');
+			foreach (string f in Files) if (string.Equals(p, f, StringComparison.OrdinalIgnoreCase)) return true;
+			foreach (string pre in Prefixes) if (p.StartsWith(pre, StringComparison.OrdinalIgnoreCase)) return true;
+			return false;
+		}
+	}
+}

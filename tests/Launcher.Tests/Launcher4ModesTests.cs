@@ -1,0 +1,103 @@
+extern alias L4;
+using System;
+using System.IO;
+using System.Text.RegularExpressions;
+using L4::PelnoVio.Launcher4;
+using Xunit;
+
+namespace PelnoVio.Launcher4.Tests
+{
+    /// <summary>Repair, News, SelfUpdate and GameOptions of launcher 4 (site: Sample4Site).</summary>
+    public class Launcher4ModesTests : IClassFixture<Sample4Site>, IDisposable
+    {
+        readonly Sample4Site site;
+        readonly string dir = Path.Combine(Path.GetTempPath(), "l4-modes-" + Guid.NewGuid().ToString("N"));
+
+        public Launcher4ModesTests(Sample4Site site)
+        {
+            this.site = site;
+            Directory.CreateDirectory(dir);
+        }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(dir, true); } catch { }
+        }
+
+        Config Cfg(string baseUrl)
+        {
+            return Config.FromOptions(CliOptions.Parse(new[] { "--dir", dir, "--base-url", baseUrl, "--profile", "staging" }));
+        }
+
+        string At(string rel) { return Path.Combine(dir, rel.Replace('\\', Path.DirectorySeparatorChar)); }
+
+        [Fact]
+        public void Repair_RefetchesChangedFile_QuarantinesExtra_KeepsProtected()
+        {
+            Config cfg = Cfg(site.BaseUrl);
+            new Updater(cfg, new UpdateStatus()).Apply(false);
+            File.WriteAllText(At("data\\msgstringtable.txt"), "changed");
+            Directory.CreateDirectory(At("data\\extra"));
+            File.WriteAllText(At("data\\extra\\old.txt"), "extra");
+            Directory.CreateDirectory(At("bot"));
+            File.WriteAllText(At("bot\\accounts.json"), "[]");
+
+            RepairResult r = Repair.Run(cfg, new UpdateStatus(), delegate { });
+
+            Assert.True(r.Ok, string.Join("; ", r.Errors));
+            Assert.True(r.VerifiedClean);
+            Assert.Equal(9, r.Checked);
+            Assert.Equal(1, r.Downloaded);
+            Assert.Equal(new[] { "data\\extra\\old.txt" }, r.DeletedFiles.ToArray());
+            Assert.False(File.Exists(At("data\\extra\\old.txt")));
+            Assert.Equal("extra", File.ReadAllText(Path.Combine(r.QuarantineDir, "data", "extra", "old.txt")));
+            Assert.True(File.Exists(At("bot\\accounts.json")));
+        }
+
+        [Fact]
+        public void NewsLoad_ReadsFeed_AndReportsAnUnreachableServer()
+        {
+            NewsFeed feed = News.Load(Cfg(site.BaseUrl));
+            Assert.Null(feed.Error);
+            Assert.Equal(2, feed.Items.Count);
+            Assert.Equal("2026-01-15", feed.Items[0].Date);
+            Assert.Equal("https://portal.example/news", feed.Link);
+
+            NewsFeed down = News.Load(Cfg("http://127.0.0.1:9/"));
+            Assert.Empty(down.Items);
+            Assert.False(string.IsNullOrEmpty(down.Error));
+        }
+
+        [Fact]
+        public void SelfUpdateIsNewer_ComparesNumbersPartByPart()
+        {
+            Assert.True(SelfUpdate.IsNewer("4.0.1", "4.0.0"));
+            Assert.True(SelfUpdate.IsNewer("4.0.10", "4.0.9"));
+            Assert.False(SelfUpdate.IsNewer("4.0", "4.0.0"));
+            Assert.False(SelfUpdate.IsNewer("3.9.9", "4.0.0"));
+            Assert.False(SelfUpdate.IsNewer("новая", "4.0.0"));
+        }
+
+        [Fact]
+        public void GameOptions_RewritesOwnKeys_KeepsOtherLines()
+        {
+            Directory.CreateDirectory(At("savedata"));
+            string lua = At("savedata\\OptionInfo.lua");
+            File.WriteAllText(lua, "OptionInfoList = {}\nOptionInfoList[\"BGM_Volume\"] = 80\nOptionInfoList[\"WIDTH\"] = 1024\n");
+            Config cfg = Cfg(site.BaseUrl);
+            cfg.Resolution = "1280x720";
+            cfg.Windowed = true;
+            cfg.RenderScale = "off";
+
+            GameOptions.ApplyGraphics(cfg);
+            string txt = File.ReadAllText(lua);
+            Assert.Contains("OptionInfoList[\"BGM_Volume\"] = 80\n", txt);
+            Assert.Single(Regex.Matches(txt, "\"WIDTH\""));
+            Assert.Contains("OptionInfoList[\"WIDTH\"] = 1280\n", txt);
+            Assert.Contains("OptionInfoList[\"HEIGHT\"] = 720\n", txt);
+            Assert.Contains("OptionInfoList[\"ISFULLSCREENMODE\"] = 0\n", txt);
+            // Without RenderScale "auto" the launch-time fit leaves the size alone.
+            Assert.Null(GameOptions.ApplyAutoScaleOnly(cfg));
+        }
+    }
+}
