@@ -6,7 +6,8 @@
 // It checks that the script exists (like Python, exit 2 if not), prints log lines (BotManager copies
 // them into runtime\bot.log), rewrites runtime\status.json every second
 //   {"state","user","role","field","charIndex","uptime","updated"}  (charIndex: LB_CHAR_INDEX, 0-based)
-// and runs until it is killed or --seconds have passed.
+// and runs until it is killed or --seconds have passed, also after the launcher that started it has
+// exited (bot-start from the command line).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -21,11 +22,11 @@ namespace BotStandIn
         {
             var rest = new List<string>(args);
             if (rest.Count > 0 && rest[0] == "-u") rest.RemoveAt(0);
-            if (rest.Count == 0) { Console.Error.WriteLine("usage: python.exe -u lightbot.py probe --user U --seconds N --role R --field F"); return 2; }
+            if (rest.Count == 0) { Say("usage: python.exe -u lightbot.py probe --user U --seconds N --role R --field F"); return 2; }
             string script = rest[0];
             if (!File.Exists(script))
             {
-                Console.Error.WriteLine("python.exe: can't open file '" + Path.GetFullPath(script) + "': [Errno 2] No such file or directory");
+                Say("python.exe: can't open file '" + Path.GetFullPath(script) + "': [Errno 2] No such file or directory");
                 return 2;
             }
             string user = Opt(rest, "--user", ""), role = Opt(rest, "--role", "farm"), field = Opt(rest, "--field", "");
@@ -34,9 +35,9 @@ namespace BotStandIn
             int slot;
             int.TryParse(Environment.GetEnvironmentVariable("LB_CHAR_INDEX") ?? "0", out slot);
 
-            Console.WriteLine("[lightbot] stand-in: " + (rest.Count > 1 ? rest[1] : "") + " user=" + user + " role=" + role + " field=" + field + " char=" + slot);
-            Console.WriteLine("[lightbot] accounts.json " + (File.Exists("accounts.json") ? "найден" : "нет") + ", light-fleet.json " + (File.Exists("light-fleet.json") ? "найден" : "нет"));
-            Console.WriteLine("[lightbot] farm auto=" + (Environment.GetEnvironmentVariable("LB_FARM_AUTO") ?? "0")
+            Say("[lightbot] stand-in: " + (rest.Count > 1 ? rest[1] : "") + " user=" + user + " role=" + role + " field=" + field + " char=" + slot);
+            Say("[lightbot] accounts.json " + (File.Exists("accounts.json") ? "найден" : "нет") + ", light-fleet.json " + (File.Exists("light-fleet.json") ? "найден" : "нет"));
+            Say("[lightbot] farm auto=" + (Environment.GetEnvironmentVariable("LB_FARM_AUTO") ?? "0")
                 + " items=" + (Environment.GetEnvironmentVariable("LB_FARM_ITEMS") ?? "")
                 + " zeny=" + (Environment.GetEnvironmentVariable("LB_FARM_ZENY") ?? "0")
                 + " skill=" + (Environment.GetEnvironmentVariable("LB_ATTACK_SKILL") ?? ""));
@@ -46,10 +47,10 @@ namespace BotStandIn
             for (long t = 0; t <= seconds; t++)
             {
                 WriteStatus(t < seconds ? "running" : "done", user, role, field, slot, t);
-                if (t % 5 == 0) Console.WriteLine("[lightbot] " + DateTime.Now.ToString("HH:mm:ss") + " " + user + " на " + field + ": работаю, " + t + " с");
+                if (t % 5 == 0) Say("[lightbot] " + DateTime.Now.ToString("HH:mm:ss") + " " + user + " на " + field + ": работаю, " + t + " с");
                 if (t < seconds) Thread.Sleep(Math.Max(0, (int)(start.AddSeconds(t + 1) - DateTime.UtcNow).TotalMilliseconds));
             }
-            Console.WriteLine("[lightbot] время вышло, выход");
+            Say("[lightbot] время вышло, выход");
             return 0;
         }
 
@@ -71,7 +72,13 @@ namespace BotStandIn
                 if (File.Exists(path)) File.Delete(path);
                 File.Move(tmp, path);
             }
-            catch (Exception ex) { Console.Error.WriteLine("[lightbot] status.json: " + ex.Message); }
+            catch (Exception ex) { Say("[lightbot] status.json: " + ex.Message); }
+        }
+
+        /// <summary>A line to the output; once the launcher that read it has exited, the bot runs on without it.</summary>
+        static void Say(string line)
+        {
+            try { Console.WriteLine(line); } catch (IOException) { }
         }
 
         static string Esc(string s) { return (s ?? "").Replace("\\", "\\\\").Replace("\"", "\\\""); }
