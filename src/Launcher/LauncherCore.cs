@@ -714,7 +714,7 @@ namespace PelnoVio.Launcher
                 // Same formula as NeedBytes. It is recomputed after RefreshReleases, so the check
                 // uses the newest archive size, not the one shown at boot.
                 long need = releases.Client.Bytes * 2 + (512L << 20);
-                long free = Installer.FreeBytes(installDir);
+                long free = opt.FreeBytesOverride >= 0 ? opt.FreeBytesOverride : Installer.FreeBytes(installDir);
                 // A negative value means free space could not be read. The install then goes ahead
                 // rather than failing on an unknown.
                 if (free >= 0 && free < need)
@@ -746,7 +746,7 @@ namespace PelnoVio.Launcher
                 SetOp("Секунду, настраиваем", "адрес сервера и ярлык", 100, true, false);
                 ApplyScreenFit(true);
                 Installer.WriteClientInfo(installDir);
-                Installer.SetManifestClient(installDir, used.Name, sha, used.Bytes);
+                Installer.SetManifestClient(installDir, used.Name, used.Sha256, used.Bytes);
                 Installer.SetManifestServer(installDir);
                 Installer.LoadManifest(installDir);
                 // After extraction, hashes of the components on disk are recorded. Later FetchList
@@ -758,7 +758,7 @@ namespace PelnoVio.Launcher
                     try { if (File.Exists(local)) Installer.SetManifestComponent(installDir, c.Name, Hasher.Sha256(local, null, ct), new FileInfo(local).Length); } catch { }
                 }
 
-                if (cfg.CreateShortcut) Installer.CreateShortcut(installDir, "Тихая Гавань");
+                if (cfg.CreateShortcut && !opt.NoShortcut) Installer.CreateShortcut(installDir, "Тихая Гавань");
                 // The archive is kept only when asked for with KeepCache.
                 if (!opt.KeepCache) TryDelete(tmp);
 
@@ -983,7 +983,7 @@ namespace PelnoVio.Launcher
                 // Zero files to copy means the folder held no game, so the move stops before
                 // anything is written.
                 if (files.Count == 0) throw new LauncherException("В найденной папке нет файлов игры.", "Выберите другую папку или скачайте нашу игру.");
-                long free = Installer.FreeBytes(installDir);
+                long free = opt.FreeBytesOverride >= 0 ? opt.FreeBytesOverride : Installer.FreeBytes(installDir);
                 // Adopting copies files without an archive, so it needs only the copied size plus
                 // 512 MiB of slack.
                 long need = totalSize + (512L << 20);
@@ -1038,7 +1038,7 @@ namespace PelnoVio.Launcher
                 Installer.SetManifestValue(installDir, "adoptedFrom", c.Dir);
                 Installer.SetManifestValue(installDir, "downloadedBytes", downloaded);
                 Installer.SetManifestValue(installDir, "savedBytes", saved);
-                if (cfg.CreateShortcut) Installer.CreateShortcut(installDir, "Тихая Гавань");
+                if (cfg.CreateShortcut && !opt.NoShortcut) Installer.CreateShortcut(installDir, "Тихая Гавань");
 
                 // Only a size check runs here. Short or missing files are named in the final
                 // message but do not fail the move.
