@@ -15,6 +15,7 @@ namespace PelnoVio.Launcher4 {
         /// </summary>
         public static int Run(CliOptions o) {
             _quiet = o.Quiet;
+            _profile = o.Profile ?? "";
             Config cfg = ApplyOverrides(o);
             Say("Своя Культура — лаунчер " + Program.Version + " · клиент «Своя Культура»");
             Say("Раздача: " + cfg.BaseUrl);

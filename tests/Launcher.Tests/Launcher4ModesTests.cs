@@ -1,13 +1,14 @@
 extern alias L4;
 using System;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using L4::PelnoVio.Launcher4;
 using Xunit;
 
 namespace PelnoVio.Launcher4.Tests
 {
-    /// <summary>Repair, News, SelfUpdate and GameOptions of launcher 4 (site: Sample4Site).</summary>
+    /// <summary>Repair, bot-start, News, SelfUpdate and GameOptions of launcher 4 (site: Sample4Site).</summary>
     public class Launcher4ModesTests : IClassFixture<Sample4Site>, IDisposable
     {
         readonly Sample4Site site;
@@ -52,6 +53,22 @@ namespace PelnoVio.Launcher4.Tests
             Assert.False(File.Exists(At("data\\extra\\old.txt")));
             Assert.Equal("extra", File.ReadAllText(Path.Combine(r.QuarantineDir, "data", "extra", "old.txt")));
             Assert.True(File.Exists(At("bot\\accounts.json")));
+        }
+
+        [Fact]
+        public void BotStart_RefusedWithoutRules_StartsWithThem()
+        {
+            string[] args = { "bot-start", "--dir", dir, "--base-url", site.BaseUrl, "--profile", "staging", "--bot-login", "tester", "--bot-pass", "secret" };
+            Assert.Equal(1, Cli.Run(CliOptions.Parse(args)));
+            // Nothing is downloaded before the rules check.
+            Assert.False(Directory.Exists(At("bot")));
+            try
+            {
+                Assert.Equal(0, Cli.Run(CliOptions.Parse(args.Concat(new[] { "--bot-rules" }).ToArray())));
+                Assert.True(File.Exists(At("bot\\python\\python.exe")));
+                Assert.True(File.Exists(At("bot\\lightbot.py")));
+            }
+            finally { BotManager.Stop(Cfg(site.BaseUrl)); }
         }
 
         [Fact]
