@@ -58,7 +58,7 @@ namespace PelnoVio.Launcher
                     case "--keep-cache": o.KeepCache = true; break;
                     case "--self-update-now": o.SelfUpdateNow = true; break;
                     case "--skip-scan": o.SkipScan = true; break;
-                    case "--screen": if (next != null) { o.ScreenText = next; ParseSize(next, out o.ScreenW, out o.ScreenH); i++; } break;
+                    case "--screen": if (next != null) { o.ScreenText = next; ParseSize(next.Split('+', ' ')[0], out o.ScreenW, out o.ScreenH); i++; } break;
                     case "--fullscreen": o.Fullscreen = true; break;
                     case "--shot": if (next != null) { o.ShotPath = next; i++; } break;
                     case "--click": if (next != null) { o.ClickSel = next; i++; } break;
@@ -112,7 +112,7 @@ namespace PelnoVio.Launcher
         public string GfxVariant;
         public bool DiagOnly;
         public bool Check, Auto, Install, StatusOnly;
-        public string ScreenText = "";        // --screen 1280x800 | 1280x800+45
+        public string ScreenText = "";        // --screen 1280x800 | 1280x800+45 (WxH goes to ScreenW/ScreenH, the offset stays here)
 
         static void PrintHelp()
         {

@@ -72,6 +72,34 @@ namespace PelnoVio.Launcher4.Tests
         }
 
         [Fact]
+        public void Exe_RunsTheModeAndReturnsItsExitCode()
+        {
+            var psi = new System.Diagnostics.ProcessStartInfo(typeof(Cli).Assembly.Location,
+                "check --quiet --dir \"" + dir + "\" --base-url " + site.BaseUrl + " --profile staging");
+            psi.UseShellExecute = false;
+            psi.RedirectStandardOutput = true;
+            using (var p = System.Diagnostics.Process.Start(psi))
+            {
+                string output = p.StandardOutput.ReadToEnd();
+                Assert.True(p.WaitForExit(60000));
+                // An empty folder: the plan has work, so check gives 2.
+                Assert.Equal(2, p.ExitCode);
+                Assert.Contains("Раздача: " + site.BaseUrl, output);
+            }
+        }
+
+        [Fact]
+        public void Payload4_UnpacksThePageAndTheLoader_WithItsMarker()
+        {
+            string marker = Path.Combine(Payload4.Root, ".ok");
+            if (File.Exists(marker)) File.Delete(marker);
+            Payload4.Ensure();
+            Assert.True(File.Exists(marker));
+            Assert.Contains("botTopBtn", File.ReadAllText(Path.Combine(Payload4.WebDir, "index.html")));
+            Assert.True(new FileInfo(Path.Combine(Payload4.BinDir, "WebView2Loader.dll")).Length > 0);
+        }
+
+        [Fact]
         public void NewsLoad_ReadsFeed_AndReportsAnUnreachableServer()
         {
             NewsFeed feed = News.Load(Cfg(site.BaseUrl));
