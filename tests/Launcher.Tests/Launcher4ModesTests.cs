@@ -89,6 +89,34 @@ namespace PelnoVio.Launcher4.Tests
         }
 
         [Fact]
+        public void UiBridge4_ChecksOnBoot_UpdatesOnCommand_AndPassesWindowCommands()
+        {
+            var sent = new System.Collections.Generic.List<string>();
+            var window = new System.Collections.Generic.List<string>();
+            var bridge = new UiBridge4(Cfg(site.BaseUrl), CliOptions.Parse(new[] { "--no-shortcuts" }));
+            bridge.Send = json => { lock (sent) sent.Add(json); return true; };
+            bridge.Ui = a => a();
+            bridge.Window = cmd => window.Add(cmd);
+            Func<string, bool> seen = text => { lock (sent) return sent.Any(s => s.Contains(text)); };
+            Func<string, bool> wait = text =>
+            {
+                for (int i = 0; i < 300 && !seen(text); i++) System.Threading.Thread.Sleep(100);
+                return seen(text);
+            };
+
+            bridge.Boot();
+            Assert.True(wait("Клиент не установлен"));
+            bridge.Command("{\"cmd\":\"update\"}");
+            Assert.True(wait("Клиент обновлён"));
+            Assert.True(File.Exists(At("Ragexe.exe")));
+            bridge.Command("{\"cmd\":\"min\"}");
+            bridge.Command("{\"cmd\":\"drag\"}");
+            Assert.Equal(new[] { "min", "drag" }, window.ToArray());
+            string why;
+            Assert.False(bridge.PrepareUpdateOnExit(out why));
+        }
+
+        [Fact]
         public void Payload4_UnpacksThePageAndTheLoader_WithItsMarker()
         {
             string marker = Path.Combine(Payload4.Root, ".ok");
