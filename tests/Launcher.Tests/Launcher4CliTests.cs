@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Web.Script.Serialization;
 using L4::PelnoVio.Launcher4;
+using PelnoVio.Tests;
 using Xunit;
 
 namespace PelnoVio.Launcher4.Tests
@@ -24,13 +25,13 @@ namespace PelnoVio.Launcher4.Tests
 
         public Sample4Site()
         {
-            string stubs = FindStubs();
-            int port = FreePort();
+            string stubs = Stubs.Dir();
+            int port = Stubs.FreePort();
             BaseUrl = "http://127.0.0.1:" + port + "/";
             string exe = typeof(Cli).Assembly.Location;
-            Python(Path.Combine(stubs, "site", "make_sample4.py"),
+            Stubs.Python(Path.Combine(stubs, "site", "make_sample4.py"),
                 "\"" + Root + "\" --base " + BaseUrl + " --game \"" + exe + "\" --bot \"" + exe + "\"", true);
-            server = Python(Path.Combine(stubs, "site", "serve.py"), "--root \"" + Root + "\" --port " + port, false);
+            server = Stubs.Python(Path.Combine(stubs, "site", "serve.py"), "--root \"" + Root + "\" --port " + port, false);
             for (int i = 0; i < 50; i++)
             {
                 if (Http.Get(BaseUrl + "components.json", null, 1000, 1).Status == 200) return;
@@ -43,38 +44,6 @@ namespace PelnoVio.Launcher4.Tests
         {
             try { server.Kill(); server.WaitForExit(3000); } catch { }
             try { Directory.Delete(Root, true); } catch { }
-        }
-
-        static Process Python(string script, string args, bool wait)
-        {
-            var psi = new ProcessStartInfo("python3", "\"" + script + "\" " + args);
-            psi.UseShellExecute = false;
-            psi.RedirectStandardOutput = wait;
-            Process p = Process.Start(psi);
-            if (wait)
-            {
-                p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-                if (p.ExitCode != 0) throw new InvalidOperationException(script + " exit " + p.ExitCode);
-            }
-            return p;
-        }
-
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
-        static string FindStubs()
-        {
-            string d = AppDomain.CurrentDomain.BaseDirectory;
-            while (d != null && !File.Exists(Path.Combine(d, "stubs", "site", "serve.py"))) d = Path.GetDirectoryName(d);
-            if (d == null) throw new InvalidOperationException("stubs/site not found above the test folder");
-            return Path.Combine(d, "stubs");
         }
     }
 

@@ -8,6 +8,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web.Script.Serialization;
 using PelnoVio.Launcher;
+using PelnoVio.Tests;
 using Xunit;
 
 namespace PelnoVio.Launcher.Tests
@@ -25,13 +26,13 @@ namespace PelnoVio.Launcher.Tests
 
         public SampleSite()
         {
-            string stubs = FindStubs();
-            int port = FreePort();
+            string stubs = Stubs.Dir();
+            int port = Stubs.FreePort();
             BaseUrl = "http://127.0.0.1:" + port + "/";
             string maker = Path.Combine(stubs, "site", "make_sample.py");
-            Python(maker, "\"" + Path.Combine(Root, "a") + "\" --base " + BaseUrl + "a --grf-mb 1", true);
-            Python(maker, "\"" + Path.Combine(Root, "b") + "\" --base " + BaseUrl + "b --grf-mb 1 --component-rev 2", true);
-            server = Python(Path.Combine(stubs, "site", "serve.py"), "--root \"" + Root + "\" --port " + port, false);
+            Stubs.Python(maker, "\"" + Path.Combine(Root, "a") + "\" --base " + BaseUrl + "a --grf-mb 1", true);
+            Stubs.Python(maker, "\"" + Path.Combine(Root, "b") + "\" --base " + BaseUrl + "b --grf-mb 1 --component-rev 2", true);
+            server = Stubs.Python(Path.Combine(stubs, "site", "serve.py"), "--root \"" + Root + "\" --port " + port, false);
             // A partial archive left in the shared cache by an interrupted run would be resumed.
             try { File.Delete(Path.Combine(AppConfig.CacheDir, "client.7z")); } catch { }
             for (int i = 0; i < 50; i++)
@@ -49,38 +50,6 @@ namespace PelnoVio.Launcher.Tests
         {
             try { server.Kill(); server.WaitForExit(3000); } catch { }
             try { Directory.Delete(Root, true); } catch { }
-        }
-
-        static Process Python(string script, string args, bool wait)
-        {
-            var psi = new ProcessStartInfo("python3", "\"" + script + "\" " + args);
-            psi.UseShellExecute = false;
-            psi.RedirectStandardOutput = wait;
-            Process p = Process.Start(psi);
-            if (wait)
-            {
-                p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-                if (p.ExitCode != 0) throw new InvalidOperationException(script + " exit " + p.ExitCode);
-            }
-            return p;
-        }
-
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
-        static string FindStubs()
-        {
-            string d = AppDomain.CurrentDomain.BaseDirectory;
-            while (d != null && !File.Exists(Path.Combine(d, "stubs", "site", "serve.py"))) d = Path.GetDirectoryName(d);
-            if (d == null) throw new InvalidOperationException("stubs/site not found above the test folder");
-            return Path.Combine(d, "stubs");
         }
     }
 
