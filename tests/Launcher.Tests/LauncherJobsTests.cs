@@ -261,7 +261,7 @@ namespace PelnoVio.Launcher.Tests
         }
 
         [Fact]
-        public void HeadlessInstall_InstallsAndStartsTheGame_WindowNotSeenUnderMono_Exits1()
+        public void HeadlessInstall_InstallsAndStartsTheGame_Exits0_WithItsWindow()
         {
             var pids = new List<int>();
             Action<string> onLog = l =>
@@ -273,14 +273,14 @@ namespace PelnoVio.Launcher.Tests
             try
             {
                 string line;
-                int code = HeadlessRunner.Run(Opt(null, "--install", "--skip-scan", "--launch-timeout", "1", "--no-gfx-fix"), out line);
+                int code = HeadlessRunner.Run(Opt(null, "--install", "--skip-scan", "--launch-timeout", "20", "--no-gfx-fix"), out line);
                 Assert.True(File.Exists(At("Ragnarok.exe")));
                 Assert.Equal(ServedClientSha(), Installer.ManifestClientSha(Installer.LoadManifest(dir)));
                 lock (pids) Assert.Single(pids);
-                // Under Mono no game window can be seen (user32 is not there), so the launch ends
-                // in its timeout and the run reports a failed start.
-                Assert.Equal(1, code);
-                Assert.Contains("Не удалось запустить игру", line);
+                // The game's window is found through user32 (stubs/user32 on X11 here).
+                Assert.Equal(0, code);
+                Assert.Contains("игра запущена", line);
+                Assert.Contains("окно \"Ragnarok\"", line);
             }
             finally
             {
