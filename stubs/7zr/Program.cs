@@ -4,8 +4,11 @@
 //   7zr x <archive> -o<dir> -y -bsp1 -bso1 -bse1
 //                                         -> extracts via SharpCompress, prints "N% - name" lines,
 //                                            "Everything is Ok", exit 0; on failure "ERROR: ..." and exit 2
+//   7zr a <args...>                       -> SharpCompress writes no 7z: handed on with its arguments to
+//                                            Debian's p7zip `7z`, whose output and exit code pass through
 // -bse1 sends errors to stdout (as 7-Zip does), otherwise they go to stderr. Exit 7 = bad command line.
 using System;
+using System.Diagnostics;
 using System.IO;
 using SharpCompress.Archives;
 using SharpCompress.Archives.SevenZip;
@@ -28,6 +31,7 @@ namespace SevenZipStandIn
                 Console.WriteLine("Usage: 7zr x <archive_name> [-o{Output_directory}] [-y] [-bsp1] [-bso1] [-bse1]");
                 return 0;
             }
+            if (args[0] == "a") return Add(args);
 
             string archive = null, outDir = ".";
             bool errToOut = false;
@@ -42,7 +46,7 @@ namespace SevenZipStandIn
             TextWriter err = errToOut ? Console.Out : Console.Error;
             if (args[0] != "x" || archive == null)
             {
-                err.WriteLine("Command Line Error: only \"x <archive> -o<dir>\" is supported");
+                err.WriteLine("Command Line Error: only \"x <archive> -o<dir>\" and \"a ...\" are supported");
                 return 7;
             }
             // 7-Zip on Windows takes either separator; here the launcher may hand over '\' joined paths.
@@ -105,6 +109,16 @@ namespace SevenZipStandIn
                 err.WriteLine("ERROR: " + msg);
                 return 2;
             }
+        }
+
+        // The diagnostics' `a -mx=3 -y <archive> <folder>\*`: p7zip makes the archive.
+        static int Add(string[] args)
+        {
+            string line = "";
+            foreach (string a in args) line += (line.Length > 0 ? " " : "") + "\"" + (Path.DirectorySeparatorChar == '/' ? a.Replace('\\', '/') : a) + "\"";
+            var psi = new ProcessStartInfo("7z", line);
+            psi.UseShellExecute = false;
+            using (Process p = Process.Start(psi)) { p.WaitForExit(); return p.ExitCode; }
         }
     }
 }

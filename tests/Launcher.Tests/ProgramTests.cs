@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Threading;
 using PelnoVio.Launcher;
 using Xunit;
@@ -78,7 +79,7 @@ namespace PelnoVio.Launcher.Tests
         }
 
         [Fact]
-        public void DiagOnly_PutsTheDiagnosticsPathInTheLog()
+        public void DiagOnly_PacksTheDiagnosticsInto7z_AndLogsItsPath()
         {
             string game = Path.Combine(root, "game");
             Directory.CreateDirectory(game);
@@ -86,7 +87,13 @@ namespace PelnoVio.Launcher.Tests
             string output;
             int code = RunExe(out output, 60000, "--diag-only", "--dir", game, "--log", log);
             Assert.Equal(0, code);
-            Assert.Matches("диагностика: .*sk-diag-", File.ReadAllText(log));
+            Match m = Regex.Match(File.ReadAllText(log), "диагностика собрана: (.*sk-diag-[^ ]*\\.7z) \\(");
+            Assert.True(m.Success);
+            var psi = new ProcessStartInfo("7z", "l \"" + m.Groups[1].Value + "\"");
+            psi.UseShellExecute = false;
+            psi.RedirectStandardOutput = true;
+            using (Process p = Process.Start(psi)) { output = p.StandardOutput.ReadToEnd(); p.WaitForExit(); }
+            Assert.Contains("system.txt", output);
         }
 
         [Fact]
