@@ -11,7 +11,7 @@ namespace PelnoVio.Launcher4
     /// Мост окна WebForm4 и страницы web\index.html. Вниз (Send) — JSON с полем "type":
     /// "config" (версия, папка, настройки бота), "state" (этап, прогресс, план, ошибка, самообновление),
     /// "news", "bot" (работает ли, хвост лога, status.json), "notice" (итог команды).
-    /// Вверх (Command) — {"cmd": ...}: drag, min, max, close, tray (окно), check, update, play,
+    /// Вверх (Command) — {"cmd": ...}: drag, min, max, close, tray, show (окно), check, update, play,
     /// repair, resetUi, selfUpdate, cancel, botSave, botStart, botStop. Работа идёт теми же вызовами,
     /// что и командные режимы Cli (Updater, GameLaunch, Repair, ClientSettings, SelfUpdate, BotManager).
     /// </summary>
@@ -79,6 +79,7 @@ namespace PelnoVio.Launcher4
                 case "max":
                 case "close":
                 case "tray":
+                case "show":
                     Window(cmd);
                     break;
                 case "check": Run("проверка", Check); break;
@@ -196,7 +197,7 @@ namespace PelnoVio.Launcher4
         /// <summary>Как режим update/install: докачка по плану, затем ярлыки.</summary>
         void Update()
         {
-            if (_up == null || _plan == null) Check();
+            Check();
             bool work = _plan.HasWork;
             _up.Apply(false);
             if (work && !_opt.NoShortcuts)
@@ -208,13 +209,12 @@ namespace PelnoVio.Launcher4
             Notice(work ? "Клиент обновлён" : "Всё на месте — качать нечего", true);
         }
 
-        /// <summary>Как режим launch. After a start the window is minimized.</summary>
+        /// <summary>Как режим launch.</summary>
         void Play()
         {
             if (!new Updater(_cfg, _st).IsInstalled()) { Notice("Клиент не установлен в " + _cfg.InstallDir, false); return; }
             LaunchResult r = GameLaunch.Launch(_cfg, _opt.Account, _opt.WindowTimeoutSec);
             Notice(r.Message + (string.IsNullOrEmpty(r.Warning) ? "" : " · " + r.Warning), r.Ok);
-            if (r.Ok) Ui(delegate { Window("min"); });
         }
 
         /// <summary>Как режим repair.</summary>

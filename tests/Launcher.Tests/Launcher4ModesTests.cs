@@ -98,20 +98,29 @@ namespace PelnoVio.Launcher4.Tests
             bridge.Ui = a => a();
             bridge.Window = cmd => window.Add(cmd);
             Func<string, bool> seen = text => { lock (sent) return sent.Any(s => s.Contains(text)); };
-            Func<string, bool> wait = text =>
+            Func<Func<bool>, bool> until = cond =>
             {
-                for (int i = 0; i < 300 && !seen(text); i++) System.Threading.Thread.Sleep(100);
-                return seen(text);
+                for (int i = 0; i < 300 && !cond(); i++) System.Threading.Thread.Sleep(100);
+                return cond();
             };
+            Func<string, bool> wait = text => until(() => seen(text));
+            // The last state sent says no operation runs, so the next command is taken.
+            Func<bool> idle = () => until(() => { lock (sent) return sent.Last(s => s.Contains("\"type\":\"state\"")).Contains("\"busy\":\"\""); });
 
             bridge.Boot();
-            Assert.True(wait("Клиент не установлен"));
+            Assert.True(wait("Клиент не установлен") && idle());
+            // The client completed since boot: "update" plans afresh and downloads nothing.
+            new Updater(Cfg(site.BaseUrl), new UpdateStatus()).Apply(false);
+            bridge.Command("{\"cmd\":\"update\"}");
+            Assert.True(wait("качать нечего") && idle());
+            File.Delete(At("data.grf"));
             bridge.Command("{\"cmd\":\"update\"}");
             Assert.True(wait("Клиент обновлён"));
-            Assert.True(File.Exists(At("Ragexe.exe")));
+            Assert.True(File.Exists(At("data.grf")));
             bridge.Command("{\"cmd\":\"min\"}");
             bridge.Command("{\"cmd\":\"drag\"}");
-            Assert.Equal(new[] { "min", "drag" }, window.ToArray());
+            bridge.Command("{\"cmd\":\"show\"}");
+            Assert.Equal(new[] { "min", "drag", "show" }, window.ToArray());
             string why;
             Assert.False(bridge.PrepareUpdateOnExit(out why));
         }
