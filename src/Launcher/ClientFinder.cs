@@ -46,8 +46,6 @@ namespace PelnoVio.Launcher
         /// <summary>Глубина обхода от корня диска: C:\Program Files (x86)\Gravity\Ragnarok — третий уровень.</summary>
         const int MaxDepth = 3;
         static readonly string[] SkipScan = { "Windows", "$Recycle.Bin", "System Volume Information" };
-        /// <summary>Не переносим снимки экрана игрока.</summary>
-        static readonly string[] SkipCopy = { "ScreenShot" };
 
         /// <summary>Путь из --client: полный, без кавычек; путь к exe — это его папка.</summary>
         public static string Normalize(string dir)
@@ -198,8 +196,8 @@ namespace PelnoVio.Launcher
         }
 
         /// <summary>
-        /// Список файлов для переноса (пути от src) и их общий размер. Снимки экрана и папка
-        /// назначения, если она лежит внутри src, не переносятся.
+        /// Список файлов для переноса (пути от src) и их общий размер. Папка назначения, если она
+        /// лежит внутри src, не переносится.
         /// </summary>
         public static List<string> PlanCopy(string src, string dst, out long totalBytes)
         {
@@ -217,7 +215,6 @@ namespace PelnoVio.Launcher
                 foreach (string sub in Directory.GetDirectories(dir))
                 {
                     string name = Path.GetFileName(sub);
-                    if (Array.IndexOf(SkipCopy, name) >= 0) continue;
                     if (skip != null && string.Equals(Installer.NormalizePath(sub), skip, StringComparison.OrdinalIgnoreCase)) continue;
                     add(sub, rel.Length == 0 ? name : Path.Combine(rel, name));
                 }

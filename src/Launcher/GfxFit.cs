@@ -103,8 +103,7 @@ namespace PelnoVio.Launcher
             var keys = new List<string[]>
             {
                 new[] { "General", "OutputAPI", api },
-                new[] { "General", "FullScreenMode", full ? "true" : "false" },
-                new[] { "DirectX", "dgVoodooWatermark", "false" }
+                new[] { "General", "FullScreenMode", full ? "true" : "false" }
             };
             note = "dgVoodoo: " + api + ", " + (full ? "полный экран" : "окно");
             bool changed = EditConf(installDir, keys, log);
@@ -158,18 +157,6 @@ namespace PelnoVio.Launcher
             if (rx.IsMatch(body)) body = rx.Replace(body, "${1} " + value, 1);
             else body = nl + key + " = " + value + body;
             return txt.Substring(0, start) + body + txt.Substring(end);
-        }
-
-        /// <summary>Значение ключа секции или null.</summary>
-        static string IniGet(string txt, string section, string key)
-        {
-            Match head = new Regex(@"^[ \t]*\[" + Regex.Escape(section) + @"\][^\r\n]*", RegexOptions.Multiline | RegexOptions.IgnoreCase).Match(txt);
-            if (!head.Success) return null;
-            int start = head.Index + head.Length;
-            Match next = new Regex(@"^[ \t]*\[", RegexOptions.Multiline).Match(txt, start);
-            string body = txt.Substring(start, (next.Success ? next.Index : txt.Length) - start);
-            Match m = new Regex(@"^[ \t]*" + Regex.Escape(key) + @"[ \t]*=[ \t]*([^\r\n]*)", RegexOptions.Multiline | RegexOptions.IgnoreCase).Match(body);
-            return m.Success ? m.Groups[1].Value.Trim() : null;
         }
 
         // ---------------- система ----------------
@@ -271,7 +258,7 @@ namespace PelnoVio.Launcher
             return list;
         }
 
-        /// <summary>Ключевые файлы папки игры: размер и время изменения, плюс главное из dgVoodoo.conf.</summary>
+        /// <summary>Ключевые файлы папки игры: размер и время изменения.</summary>
         public static string DescribeFiles(string installDir)
         {
             var sb = new StringBuilder();
@@ -285,18 +272,6 @@ namespace PelnoVio.Launcher
                 }
                 catch (Exception ex) { sb.AppendLine("  " + n + " — " + ex.Message); }
             }
-            try
-            {
-                string conf = Path.Combine(installDir, ConfName);
-                if (File.Exists(conf))
-                {
-                    string txt = Latin1.GetString(File.ReadAllBytes(conf));
-                    sb.AppendLine("  dgVoodoo: OutputAPI = " + (IniGet(txt, "General", "OutputAPI") ?? "?") +
-                        ", FullScreenMode = " + (IniGet(txt, "General", "FullScreenMode") ?? "?") +
-                        ", DisableAndPassThru = " + (IniGet(txt, "DirectX", "DisableAndPassThru") ?? "?"));
-                }
-            }
-            catch { }
             return sb.ToString();
         }
 
@@ -320,23 +295,12 @@ namespace PelnoVio.Launcher
             return sb.ToString();
         }
 
-        /// <summary>Значения Gravity Soft в HKCU и HKLM и режимы совместимости для Ragnarok.exe.</summary>
+        /// <summary>Значения Gravity Soft в HKCU и HKLM.</summary>
         public static string DescribeRegistry()
         {
             var sb = new StringBuilder();
             DescribeKey(sb, Registry.CurrentUser, "HKCU");
             DescribeKey(sb, Registry.LocalMachine, "HKLM");
-            try
-            {
-                using (RegistryKey k = Registry.CurrentUser.OpenSubKey(LayersKey))
-                {
-                    if (k != null)
-                        foreach (string n in k.GetValueNames())
-                            if (n.IndexOf("Ragnarok", StringComparison.OrdinalIgnoreCase) >= 0)
-                                sb.AppendLine("  совместимость " + n + " = " + k.GetValue(n));
-                }
-            }
-            catch { }
             return sb.ToString();
         }
 

@@ -320,7 +320,7 @@ namespace PelnoVio.Launcher
                 if (string.IsNullOrEmpty(desktop)) { Log.Warn("ярлык: не нашли рабочий стол"); return null; }
                 string exe = System.Windows.Forms.Application.ExecutablePath;
                 string lnk = Path.Combine(desktop, name + ".lnk");
-                ShellLink.Write(lnk, exe, null, dir, exe, name + " — лаунчер игры");
+                ShellLink.Write(lnk, exe, dir, exe, name + " — лаунчер игры");
                 Log.Info("ярлык: " + lnk + " → " + exe);
                 return lnk;
             }

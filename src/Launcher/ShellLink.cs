@@ -8,22 +8,21 @@ namespace PelnoVio
     /// <summary>
     /// Ярлык Windows (.lnk) своим кодом, без COM: двоичный формат MS-SHLLINK в простейшем
     /// рабочем виде — заголовок, LinkInfo с локальным путём к цели и строки (описание, рабочая
-    /// папка, аргументы, значок).
+    /// папка, значок).
     /// </summary>
     public static class ShellLink
     {
-        const int HasLinkInfo = 0x2, HasName = 0x4, HasWorkingDir = 0x10, HasArguments = 0x20, HasIconLocation = 0x40, IsUnicode = 0x80;
+        const int HasLinkInfo = 0x2, HasName = 0x4, HasWorkingDir = 0x10, HasIconLocation = 0x40, IsUnicode = 0x80;
 
         /// <summary>
-        /// Пишет ярлык lnkPath на targetPath. Пустые arguments, workingDir, iconPath и description
+        /// Пишет ярлык lnkPath на targetPath. Пустые workingDir, iconPath и description
         /// в файл не попадают.
         /// </summary>
-        public static void Write(string lnkPath, string targetPath, string arguments, string workingDir, string iconPath, string description)
+        public static void Write(string lnkPath, string targetPath, string workingDir, string iconPath, string description)
         {
             int flags = HasLinkInfo | IsUnicode;
             if (!string.IsNullOrEmpty(description)) flags |= HasName;
             if (!string.IsNullOrEmpty(workingDir)) flags |= HasWorkingDir;
-            if (!string.IsNullOrEmpty(arguments)) flags |= HasArguments;
             if (!string.IsNullOrEmpty(iconPath)) flags |= HasIconLocation;
 
             var ms = new MemoryStream();
@@ -70,10 +69,9 @@ namespace PelnoVio
             w.Write(wide);
             w.Write((short)0);              // CommonPathSuffixUnicode: ""
 
-            // StringData in the order the format fixes: name, working dir, arguments, icon.
+            // StringData in the order the format fixes: name, working dir, icon.
             if ((flags & HasName) != 0) Str(w, description);
             if ((flags & HasWorkingDir) != 0) Str(w, workingDir);
-            if ((flags & HasArguments) != 0) Str(w, arguments);
             if ((flags & HasIconLocation) != 0) Str(w, iconPath);
 
             w.Write(0);                     // TerminalBlock

@@ -15,9 +15,6 @@ namespace PelnoVio.Launcher4 {
 
 	/// <summary>HTTP раздачи: запросы с ETag и повторами, докачка файлов через .part, sha256.</summary>
 	public static class Http {
-		/// <summary>Попыток на файл при загрузке.</summary>
-		const int DownloadAttempts = 3;
-
 		public static string UserAgent { get { return "PelnoVio-Launcher/" + Program.Version; } }
 
 		/// <summary>
@@ -89,53 +86,46 @@ namespace PelnoVio.Launcher4 {
 		/// Качает файл раздачи в local: сначала в local + ".part", с места обрыва (Range), затем
 		/// сверяет размер и sha256 и ставит на место. Прогресс — в st (CurrentFile, FileDone/FileTotal,
 		/// TotalDone = baseDone + скачанное). st.Abort прерывает загрузку, .part остаётся для докачки.
-		/// Не скачалось за три попытки — LauncherException.
+		/// Не скачалось — LauncherException.
 		/// </summary>
 		public static void DownloadFile(string url, string local, FileItem fi, UpdateStatus st, Component comp, int index, int count, long baseDone) {
 			string dir = Path.GetDirectoryName(local);
 			if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir)) Directory.CreateDirectory(dir);
 			string part = local + ".part";
 			string what = (comp != null ? comp.Id + ": " : "") + fi.Path;
-			string error = null;
-			for (int attempt = 1; attempt <= DownloadAttempts; attempt++) {
-				try {
-					long have = File.Exists(part) ? new FileInfo(part).Length : 0;
-					if (have > fi.Size) { File.Delete(part); have = 0; }
-					long start = have;
-					st.Set(s => {
-						s.CurrentFile = fi.Path; s.FileDone = start; s.FileTotal = fi.Size; s.TotalDone = baseDone + start;
-						s.Message = "Загрузка " + index + " из " + count + ": " + fi.Path;
-					});
-					if (have < fi.Size || !File.Exists(part)) Fetch(url, part, have, fi, st, baseDone);
-					long got = new FileInfo(part).Length;
-					if (got != fi.Size) {
-						// Короче — докачаем на следующей попытке, длиннее — заново.
-						if (got > fi.Size) File.Delete(part);
-						throw new IOException("размер " + got + " Б вместо " + fi.Size + " Б");
-					}
-					string sha = HashFile(part);
-					if (!string.Equals(sha, fi.Sha, StringComparison.OrdinalIgnoreCase)) {
-						File.Delete(part);
-						throw new IOException("sha256 не совпал: " + Fmt.ShortHash(sha, 12, 8));
-					}
-					if (File.Exists(local)) {
-						File.SetAttributes(local, FileAttributes.Normal);
-						File.Delete(local);
-					}
-					File.Move(part, local);
-					st.Set(s => { s.FileDone = fi.Size; s.TotalDone = baseDone + fi.Size; });
-					if (attempt > 1) Log.Info("скачан со " + attempt + "-й попытки: " + what);
-					return;
-				} catch (LauncherException) {
-					throw;
-				} catch (Exception ex) {
-					error = ex.Message;
-					Log.Warn("загрузка " + what + " (попытка " + attempt + " из " + DownloadAttempts + "): " + error);
-					if (attempt < DownloadAttempts) Thread.Sleep(1000 * attempt);
+			try {
+				long have = File.Exists(part) ? new FileInfo(part).Length : 0;
+				if (have > fi.Size) { File.Delete(part); have = 0; }
+				long start = have;
+				st.Set(s => {
+					s.CurrentFile = fi.Path; s.FileDone = start; s.FileTotal = fi.Size; s.TotalDone = baseDone + start;
+					s.Message = "Загрузка " + index + " из " + count + ": " + fi.Path;
+				});
+				if (have < fi.Size || !File.Exists(part)) Fetch(url, part, have, fi, st, baseDone);
+				long got = new FileInfo(part).Length;
+				if (got != fi.Size) {
+					// Короче — докачаем при следующем запуске, длиннее — заново.
+					if (got > fi.Size) File.Delete(part);
+					throw new IOException("размер " + got + " Б вместо " + fi.Size + " Б");
 				}
+				string sha = HashFile(part);
+				if (!string.Equals(sha, fi.Sha, StringComparison.OrdinalIgnoreCase)) {
+					File.Delete(part);
+					throw new IOException("sha256 не совпал: " + Fmt.ShortHash(sha, 12, 8));
+				}
+				if (File.Exists(local)) {
+					File.SetAttributes(local, FileAttributes.Normal);
+					File.Delete(local);
+				}
+				File.Move(part, local);
+				st.Set(s => { s.FileDone = fi.Size; s.TotalDone = baseDone + fi.Size; });
+			} catch (LauncherException) {
+				throw;
+			} catch (Exception ex) {
+				Log.Warn("загрузка " + what + ": " + ex.Message);
+				throw new LauncherException("Не удалось скачать " + fi.Path + ": " + ex.Message,
+					"Проверьте интернет-соединение и повторите — загрузка продолжится с места обрыва.");
 			}
-			throw new LauncherException("Не удалось скачать " + fi.Path + ": " + error,
-				"Проверьте интернет-соединение и повторите — загрузка продолжится с места обрыва.");
 		}
 
 		/// <summary>Дописывает в part с позиции have; сервер без Range (200) — пишет файл заново.</summary>

@@ -90,9 +90,9 @@ namespace PelnoVio.Launcher4
         static void Quarantine(Config cfg, Release rel, RepairResult r, Action<string> say)
         {
             var keep = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (Component c in rel.Components) foreach (FileItem f in c.Files) keep.Add(Norm(f.Path));
-            foreach (string m in rel.Managed) keep.Add(Norm(m));
-            foreach (string f in ClientInfo.Files) keep.Add(Norm(f));
+            foreach (Component c in rel.Components) foreach (FileItem f in c.Files) keep.Add(Release.Norm(f.Path));
+            foreach (string m in rel.Managed) keep.Add(Release.Norm(m));
+            foreach (string f in ClientInfo.Files) keep.Add(Release.Norm(f));
 
             string root = Path.GetFullPath(cfg.InstallDir).TrimEnd(Path.DirectorySeparatorChar, '\\');
             string stamp = DateTime.Now.ToString("yyyyMMdd-HHmmss");
@@ -101,7 +101,7 @@ namespace PelnoVio.Launcher4
             {
                 // The file's own form of the path is kept for the move; the normalized one is compared.
                 string own = full.Substring(root.Length).TrimStart(Path.DirectorySeparatorChar, '\\');
-                string relPath = Norm(own);
+                string relPath = Release.Norm(own);
                 if (keep.Contains(relPath)) continue;
                 if (relPath.StartsWith(QuarantineName + "\\", StringComparison.OrdinalIgnoreCase)) continue;
                 if (Protection.IsProtected(relPath)) continue;
@@ -123,8 +123,5 @@ namespace PelnoVio.Launcher4
             }
             if (r.Deleted > 0) Log.Info("карантин: " + r.Deleted + " файл(ов) → " + qdir);
         }
-
-        /// <summary>"/Data/a.txt" → "Data\a.txt".</summary>
-        static string Norm(string p) { return (p ?? "").Replace('/', '\\').TrimStart('\\'); }
     }
 }

@@ -49,7 +49,7 @@ namespace PelnoVio.Launcher4
             {
                 string exe = LauncherExe;
                 Directory.CreateDirectory(dir);
-                ShellLink.Write(lnk, exe, "", Path.GetDirectoryName(exe), exe, Name + " — лаунчер");
+                ShellLink.Write(lnk, exe, Path.GetDirectoryName(exe), exe, Name + " — лаунчер");
                 r.Created.Add(lnk);
                 Log.Info("ярлык: " + lnk + " → " + exe);
             }

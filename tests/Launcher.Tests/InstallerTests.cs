@@ -78,10 +78,9 @@ namespace PelnoVio.Launcher.Tests
         }
 
         [Fact]
-        public void PlanCopy_SkipsTargetInsideSourceAndScreenshots()
+        public void PlanCopy_SkipsTargetInsideSource()
         {
             string src = Dir("src", "Ragnarok.exe", 10, "data.grf", 20);
-            Dir(Path.Combine("src", "ScreenShot"), "shot.jpg", 5);
             string dst = Dir(Path.Combine("src", "ours"), "Ragnarok.exe", 10);
             Dir(Path.Combine("src", "data"), "clientinfo.xml", 3);
 

@@ -181,9 +181,11 @@ namespace PelnoVio.Launcher4.Tests
             Assert.Equal(grf.Sha, Http.HashFile(local));
             Assert.False(File.Exists(local + ".part"));
 
-            // A full-size .part with wrong bytes fails the sha256 and is fetched again.
+            // A full-size .part with wrong bytes fails the sha256 and is dropped; the next run fetches it anew.
             File.WriteAllBytes(local + ".part", new byte[grf.Size]);
             File.Delete(local);
+            Assert.Throws<LauncherException>(() => Http.DownloadFile(url, local, grf, new UpdateStatus(), rel.Components[0], 1, 1, 0));
+            Assert.False(File.Exists(local + ".part"));
             Http.DownloadFile(url, local, grf, new UpdateStatus(), rel.Components[0], 1, 1, 0);
             Assert.Equal(grf.Sha, Http.HashFile(local));
         }
