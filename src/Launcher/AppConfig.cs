@@ -316,6 +316,7 @@ namespace PelnoVio.Launcher
                             // The restart does not use up an attempt, but the counter never drops
                             // below 1.
                             if (attempt > 1) attempt--;
+                            resp416.Close();
                             continue;
                         }
 
@@ -328,6 +329,7 @@ namespace PelnoVio.Launcher
                                 "Уже скачано " + Fmt.Size(done) + " — нажмите «ПОВТОРИТЬ», продолжим с этого места.");
                         }
                         log("обрыв на попытке " + attempt + "/" + Attempts + ": " + Http.Describe(ex) + " — повтор через 2 с");
+                        if (wex != null && wex.Response != null) wex.Response.Close();
                         // The stream position may be past what actually reached the file, so the
                         // next attempt resumes from the file length.
                         done = f.Length;                 // файловая позиция могла остаться дальше сброшенных байт

@@ -157,7 +157,7 @@ namespace PelnoVio.Launcher
         {
             w = 0; h = 0;
             if (string.IsNullOrEmpty(text)) return;
-            string[] parts = text.ToLowerInvariant().Split(new[] { 'x', '*', 'Х' });
+            string[] parts = text.ToLowerInvariant().Split(new[] { 'x', '*', 'х' });
             int.TryParse(parts[0], out w);
             if (parts.Length > 1) int.TryParse(parts[1], out h);
         }

@@ -68,6 +68,7 @@ namespace PelnoVio.Launcher
                     // Lists all clients by name, including those outside the install folder, to
                     // show conflicts.
                     foreach (var p in System.Diagnostics.Process.GetProcessesByName("Ragnarok"))
+                    using (p)
                     {
                         any = true;
                         string t = "";
@@ -124,9 +125,9 @@ namespace PelnoVio.Launcher
                 {
                     var psi = new System.Diagnostics.ProcessStartInfo(tool, "a -mx=3 -y \"" + archive + "\" \"" + System.IO.Path.Combine(staging, "*") + "\"");
                     psi.UseShellExecute = false; psi.CreateNoWindow = true; psi.RedirectStandardOutput = true; psi.RedirectStandardError = true;
-                    // Both output streams are read fully before waiting, so a full pipe cannot
+                    // Both output streams are drained in the background, so a full pipe cannot
                     // block the archiver; the wait is capped at 60 s.
-                    using (var p = System.Diagnostics.Process.Start(psi)) { p.StandardOutput.ReadToEnd(); p.StandardError.ReadToEnd(); p.WaitForExit(60000); }
+                    using (var p = System.Diagnostics.Process.Start(psi)) { p.BeginOutputReadLine(); p.BeginErrorReadLine(); p.WaitForExit(60000); }
                 }
                 // A file of 200 bytes or less is treated as a failed archive.
                 if (File.Exists(archive) && new FileInfo(archive).Length > 200)

@@ -311,10 +311,9 @@ namespace PelnoVio.Launcher
                 case GfxVariant.Native:
                     GfxFit.EnableWrappers(installDir, false, log);
                     GfxFit.SetCompatLayer(exe, false, log);
-                    // The native variant always runs non-fullscreen, and this choice feeds the
-                    // screen selection just below.
-                    if (cfg != null) cfg.Fullscreen = false;
-                    ApplyAutoScreen(installDir, opt, cfg, log);
+                    // The native variant always runs non-fullscreen: the screen selection gets no
+                    // config, so the user's fullscreen setting stays as it is.
+                    ApplyAutoScreen(installDir, opt, null, log);
                     break;
                 case GfxVariant.Windowed:
                     // Оконный режим: wrapper-DLL, запасные настройки экрана и режим совместимости для exe.
@@ -459,7 +458,7 @@ namespace PelnoVio.Launcher
                 Process p = null;
                 try
                 {
-                    Prepare(installDir, variant, opt, cfg, log);
+                    if (opt == null || !opt.NoGfxFix) Prepare(installDir, variant, opt, cfg, log);
                     // Checked again because preparation can take a while; leaves before starting a
                     // client.
                     if (cancelled != null && cancelled()) { res.Cancelled = true; break; }

@@ -530,6 +530,8 @@ namespace PelnoVio.Launcher
         {
             Ui(() =>
             {
+                // A retry runs the startup again; the timer of the first one keeps going.
+                if (statusTimer != null) return;
                 statusTimer = new System.Windows.Forms.Timer();
                 // Status refresh every 30 seconds.
                 statusTimer.Interval = 30000;

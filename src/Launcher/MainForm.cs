@@ -270,8 +270,9 @@ namespace PelnoVio.Launcher
                 {
                     Region = new Region(p);
                 }
-                // This Graphics object is created only for this log line and is not disposed.
-                RectangleF b = Region.GetBounds(CreateGraphics());
+                // This Graphics object is created only for this log line.
+                RectangleF b;
+                using (Graphics g = CreateGraphics()) b = Region.GetBounds(g);
                 Log.Debug("region: окно " + Width + "x" + Height +
                     ", клиент " + ClientSize.Width + "x" + ClientSize.Height +
                     ", область " + b.Width + "x" + b.Height);
@@ -1573,10 +1574,10 @@ namespace PelnoVio.Launcher
                 case Btn.Telegram:
                 case Btn.LauncherUpdate:
                 case Btn.Maximize:
+                case Btn.Minimize:
                     return true;
                 case Btn.FitScreen:
                     return !busy && installed;
-                case Btn.Minimize:
                 case Btn.Browse: case Btn.Shortcut:
                 case Btn.Repair:
                     return !busy;

@@ -84,8 +84,9 @@ namespace PelnoVio.Launcher
         }
 
         /// <summary>
-        /// Order matters: Pick returns the first match. The 16:9 modes come before the 16:10 and
-        /// 4:3 ones, so on a tall work area 1920x1080 is chosen ahead of 1920x1200.
+        /// Order matters: Pick returns the first match of at least 1024x768, else the first smaller
+        /// one. The 16:9 modes come before the 16:10 and 4:3 ones, so on a tall work area 1920x1080
+        /// is chosen ahead of 1920x1200.
         /// </summary>
         private static readonly int[][] Resolutions = new[] {
             new[]{2560,1440}, new []{1920,1080}, new[]{1600,900}, new[]{1366,768},
@@ -100,6 +101,7 @@ namespace PelnoVio.Launcher
             // Entries wider than 1920, such as 2560x1440, are always skipped, so the result is
             // never wider than 1920.
             int maxW = 1920; // шире не берём
+            int[] small = null;
             foreach (int[] m in Resolutions)
             {
                 int w = m[0], h = m[1];
@@ -107,10 +109,14 @@ namespace PelnoVio.Launcher
                 // The margin is added to each dimension in full. With margin 80 on a 1920x1032
                 // work area, 1920 does not fit, and 1600x900 is chosen because 1680 and 900 still
                 // fit.
-                if (w + margin <= work.Width && h + margin <= work.Height) return new[] { w, h };
+                if (w + margin <= work.Width && h + margin <= work.Height)
+                {
+                    if (w >= 1024 && h >= 768) return new[] { w, h };
+                    if (small == null) small = new[] { w, h };
+                }
             }
             // Null means that even 640x480 plus the margin does not fit.
-            return null;
+            return small;
         }
 
         /// <summary>

@@ -73,9 +73,9 @@ namespace PelnoVio.Launcher
             try
             {
                 var psi = new ProcessStartInfo(exePath, "") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
-                // Both streams are drained so the child cannot block on a full pipe. The wait is
-                // capped at 10 s, and a timeout is not treated as an error.
-                using (var p = Process.Start(psi)) { p.StandardOutput.ReadToEnd(); p.StandardError.ReadToEnd(); p.WaitForExit(10000); }
+                // Both streams are drained in the background so the child cannot block on a full
+                // pipe. The wait is capped at 10 s, and a timeout is not treated as an error.
+                using (var p = Process.Start(psi)) { p.BeginOutputReadLine(); p.BeginErrorReadLine(); p.WaitForExit(10000); }
             }
             catch (Exception e)
             {
@@ -92,8 +92,9 @@ namespace PelnoVio.Launcher
             if (!File.Exists(archivePath)) throw new LauncherException("Не нашли скачанный файл игры.", "Нажмите «ПОВТОРИТЬ» — скачаем заново.");
             if (!Directory.Exists(outDir)) Directory.CreateDirectory(outDir);
             // The trailing backslash is trimmed because in "-o"C:\dir\"" it would escape the
-            // closing quote. The -bs switches send progress, messages and errors to stdout.
-            var psi = new ProcessStartInfo(exePath, "x \"" + archivePath + "\" -o\"" + outDir.TrimEnd('\\') + "\" -y -bsp1 -bso1 -bse1")
+            // closing quote. The -bs switches send progress and messages to stdout, errors to
+            // stderr.
+            var psi = new ProcessStartInfo(exePath, "x \"" + archivePath + "\" -o\"" + outDir.TrimEnd('\\') + "\" -y -bsp1 -bso1 -bse2")
             {
                 UseShellExecute = false, CreateNoWindow = true,
                 RedirectStandardOutput = true, RedirectStandardError = true,
@@ -123,6 +124,9 @@ namespace PelnoVio.Launcher
                 // '\n', so line-based reading would not see the updates until the end.
                 var stdout = proc.StandardOutput.BaseStream;
                 var rbuf = new byte[4096];
+                // One decoder for the whole stream keeps a character split between two reads.
+                var dec = Encoding.UTF8.GetDecoder();
+                var cbuf = new char[Encoding.UTF8.GetMaxCharCount(rbuf.Length)];
                 var acc = new StringBuilder();
                 var progress = new TransferProgress();
                 progress.Total = 100; progress.HasTotal = true;
@@ -134,7 +138,7 @@ namespace PelnoVio.Launcher
                     try { n = stdout.Read(rbuf, 0, rbuf.Length); }
                     catch (IOException) { break; }
                     if (n <= 0) break;
-                    acc.Append(Encoding.UTF8.GetString(rbuf, 0, n));
+                    acc.Append(cbuf, 0, dec.GetChars(rbuf, 0, n, cbuf, 0));
                     string all = acc.ToString();
                     // Only complete lines are processed; the tail after the last separator waits
                     // in acc for more data.

@@ -125,10 +125,8 @@ namespace PelnoVio.Launcher
                     bool styMatch = ff.Name.IndexOf(styleContains, StringComparison.OrdinalIgnoreCase) >= 0;
                     if (!styMatch && string.Equals(styleContains, "SemiBold", StringComparison.OrdinalIgnoreCase))
                         styMatch = ff.Name.EndsWith("SB", StringComparison.OrdinalIgnoreCase); // Onest SB
+                    // When no face of the wanted style is found, null is returned.
                     if (styMatch) return ff;
-                    // When no face of the wanted style is found, the first face of the family is
-                    // returned.
-                    if (pick == null) pick = ff;
                 }
             }
             return pick;

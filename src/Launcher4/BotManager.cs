@@ -11,6 +11,7 @@ namespace PelnoVio.Launcher4
     public static class BotManager
     {
         private static readonly object Sync = new object();
+        private static readonly object LogSync = new object();
         private static string _metaUrl = "";
         private static string _metaSha = "";
         private static long _metaBytes = 0;
@@ -89,7 +90,7 @@ namespace PelnoVio.Launcher4
                         var psi = new ProcessStartInfo("curl.exe");
                         psi.Arguments = "--noproxy * -s -L --max-time 300 -o " + QuoteArg(tmp) + " " + QuoteArg(u);
                         psi.UseShellExecute = false; psi.CreateNoWindow = true;
-                        var pr = Process.Start(psi); pr.WaitForExit(320000);
+                        using (var pr = Process.Start(psi)) pr.WaitForExit(320000);
                     }
                     catch
                     {
@@ -232,7 +233,8 @@ namespace PelnoVio.Launcher4
 
         private static void AppendRaw(Config cfg, string line)
         {
-            try { Directory.CreateDirectory(RuntimeDir(cfg)); File.AppendAllText(LogPath(cfg), line + "\r\n", new UTF8Encoding(false)); } catch { }
+            // stdout and stderr arrive on two threads; one append at a time keeps the file open once.
+            lock (LogSync) try { Directory.CreateDirectory(RuntimeDir(cfg)); File.AppendAllText(LogPath(cfg), line + "\r\n", new UTF8Encoding(false)); } catch { }
         }
 
         public static string ReadStatus(Config cfg)

@@ -294,18 +294,19 @@ namespace PelnoVio.Launcher4 {
             Say("Лаунчер: " + Program.Version + " · на сервере: " + (r == null ? "неизвестно" : r.Version));
             if (r != null) Say("ссылка: " + r.Href + " · " + Fmt.Size(r.Bytes) + " · sha256 " + Fmt.ShortHash(r.Sha, 12, 8));
             Say(newer ? "Доступно обновление лаунчера." : "Обновление лаунчера не требуется.");
+            // 2 means a newer launcher exists. 1 only when the manifest could not be fetched. 0
+            // when up to date.
+            int code = newer ? 2 : (r == null ? 1 : 0);
             Report(o, new Dictionary<string, object> {
                 {"mode", "self-update-check"},
                 {"ok", r != null},
-                {"exit", newer ? 2 : 0},
+                {"exit", code},
                 {"current", Program.Version},
                 {"remote", r == null ? "" : r.Version},
                 {"newer", newer},
                 {"sha256", r == null ? "" : r.Sha}
             });
-            // 2 means a newer launcher exists. 1 only when the manifest could not be fetched. 0
-            // when up to date.
-            return newer ? 2 : (r == null ? 1 : 0);
+            return code;
         }
 
         static int SelfUpdateApply(Config cfg, CliOptions o) {

@@ -347,10 +347,6 @@ namespace PelnoVio.Launcher4
         {
             var c = Config.Load();
             if (o == null) return c;
-            // GetFullPath resolves a relative --dir against the current working directory.
-            if (!string.IsNullOrEmpty(o.Dir)) { c.InstallDir = Path.GetFullPath(o.Dir); c.InstallDirFromCli = true; }
-            if (!string.IsNullOrEmpty(o.BaseUrl)) { c.BaseUrl = NormalizeBase(o.BaseUrl); c.BaseUrlFromCli = true; }
-            if (!string.IsNullOrEmpty(o.Resolution)) c.Resolution = o.Resolution;
             if (!string.IsNullOrEmpty(o.Font))
             {
                 c.FontSize = o.Font == "brand" ? "brand"
@@ -361,6 +357,10 @@ namespace PelnoVio.Launcher4
                 // Only the font choice is saved here. Other CLI options last for this run only.
                 try { c.Save(); } catch { }
             }
+            // GetFullPath resolves a relative --dir against the current working directory.
+            if (!string.IsNullOrEmpty(o.Dir)) { c.InstallDir = Path.GetFullPath(o.Dir); c.InstallDirFromCli = true; }
+            if (!string.IsNullOrEmpty(o.BaseUrl)) { c.BaseUrl = NormalizeBase(o.BaseUrl); c.BaseUrlFromCli = true; }
+            if (!string.IsNullOrEmpty(o.Resolution)) c.Resolution = o.Resolution;
             if (o.DpiLarge) c.DpiLarge = true;
             if (!string.IsNullOrEmpty(o.BotLogin)) c.BotLogin = o.BotLogin;
             if (!string.IsNullOrEmpty(o.BotChar)) c.BotChar = o.BotChar;

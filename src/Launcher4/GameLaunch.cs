@@ -103,6 +103,7 @@ namespace PelnoVio.Launcher4
                     r.ProcessId = running[0].Id;
                     r.Message = "Игра уже запущена.";
                     Log.Info("Ragexe.exe уже в процессах: pid " + running[0].Id);
+                    foreach (var q in running) q.Dispose();
                     return r;
                 }
             }
@@ -145,6 +146,7 @@ namespace PelnoVio.Launcher4
             }
 
             r.ProcessId = p.Id;
+            using var started = p;
             // Polls every 500 ms, at least 4 times. A 30 s timeout gives 60 polls.
             int waits = Math.Max(4, windowTimeoutSec * 2);
             for (int i = 0; i < waits; i++)

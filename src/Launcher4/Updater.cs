@@ -163,9 +163,9 @@ namespace PelnoVio.Launcher4 {
 			if (plan.Items.Count == 0) {
 				// Всё на месте, но revs/ clientinfo пересобираем: после обрыва прошлого обновления они могли не дописаться.
 				ClientInfo.Write(Cfg);
-				SaveState(LocalState.Load(Cfg.StatePath));
 				CleanupObsolete();
 				RemoveStaleFiles();
+				SaveState(LocalState.Load(Cfg.StatePath));
 				ClientExe.Ensure(Cfg);
 				RemoveStaleFiles();
 				St.Set(s => { s.Phase = Phase.Ready; s.Message = "Всё на месте"; s.CurrentFile = ""; s.TotalDone = 0; s.TotalTotal = 0; s.FilesDone = 0; s.FilesTotal = 0; });
@@ -207,9 +207,9 @@ namespace PelnoVio.Launcher4 {
 				state.Save(Cfg.StatePath);
 			}
 			ClientInfo.Write(Cfg);
-			SaveState(state);
 			CleanupObsolete();
 			RemoveStaleFiles();
+			SaveState(state);
 			ClientExe.Ensure(Cfg);
 			St.Set(s => { s.Phase = Phase.Ready; s.Message = "Готово к игре"; s.TotalDone = s.TotalTotal; s.FilesDone = s.FilesTotal; s.CurrentFile = ""; s.Speed = 0; });
 			Log.Info("обновление завершено");

@@ -87,6 +87,7 @@ namespace PelnoVio.Launcher4
             {
                 int w = Math.Max(640, _opt.SizeW);
                 int h = Math.Max(480, _opt.SizeH);
+                MinimumSize = new Size(640, 480);
                 ClientSize = new Size(w, h);
                 Location = new Point(0, 0);
                 Log.Info("UI: размер окна задан вручную " + w + "x" + h);
@@ -357,6 +358,7 @@ namespace PelnoVio.Launcher4
                 menu.Items.Add("Выход", null, delegate { Close(); });
                 _tray.ContextMenuStrip = menu;
                 _tray.DoubleClick += delegate { RestoreWindow(); };
+                FormClosed += delegate { _tray.Dispose(); };
                 // A tray failure only logs; the launcher runs without a tray icon.
                 _tray.Visible = true;
                 Log.Info("трей: иконка лаунчера создана");

@@ -123,6 +123,40 @@ namespace PelnoVio.Launcher4.Tests
         }
 
         [Fact]
+        public void Update_RemovesFilesThatTheNewListDrops_WithWorkAndWithout()
+        {
+            Assert.Equal(0, Run("install"));
+            var u = new Updater(Config.FromOptions(CliOptions.Parse(new[] { "--dir", dir, "--base-url", site.BaseUrl, "--profile", "staging" })), new UpdateStatus());
+            u.Release = Release.Parse(File.ReadAllText(Path.Combine(site.Root, "components.json")));
+            List<FileItem> data = u.Release.Components.Find(c => c.Id == "data").Files;
+            data.RemoveAll(f => f.Path == "data\\msgstringtable.txt");
+            File.Delete(At("data.grf"));
+            u.Apply(false);
+            Assert.True(File.Exists(At("data.grf")));
+            Assert.False(File.Exists(At("data\\msgstringtable.txt")));
+
+            u.Plan = null;
+            data.Clear();
+            u.Apply(false);
+            Assert.False(File.Exists(At("data\\luafiles514\\lua files\\datainfo\\jobname.lub")));
+        }
+
+        [Fact]
+        public void Config_FontIsSaved_RunOnlyDirUrlAndResolutionAreNot()
+        {
+            try
+            {
+                Config.FromOptions(CliOptions.Parse(new[] { "check", "--dir", dir, "--base-url", site.BaseUrl, "--resolution", "800x600", "--font", "normal" }));
+                Config saved = Config.Load();
+                Assert.True(saved.FontChosen);
+                Assert.NotEqual(Path.GetFullPath(dir), saved.InstallDir);
+                Assert.NotEqual(site.BaseUrl, saved.BaseUrl);
+                Assert.NotEqual("800x600", saved.Resolution);
+            }
+            finally { File.Delete(Config.ConfigPath); }
+        }
+
+        [Fact]
         public void UserAiLua_KeptWhenEdited_FetchedWhenMissing()
         {
             Assert.Equal(0, Run("install"));

@@ -11,6 +11,7 @@ namespace PelnoVio.Launcher.Tests
     /// LauncherCore as the web window drives it: commands in, JSON messages out through the
     /// emit callback, with a dispatch that runs inline.
     /// </summary>
+    [Collection("launcher cache")]
     public class LauncherCoreTests : IDisposable
     {
         readonly string root = Path.Combine(Path.GetTempPath(), "lc-tests-" + Guid.NewGuid().ToString("N"));

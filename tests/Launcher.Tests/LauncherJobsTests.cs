@@ -299,5 +299,17 @@ namespace PelnoVio.Launcher.Tests
             Assert.False(File.Exists(At("Ragnarok.exe")));
             Assert.False(File.Exists(Path.Combine(AppConfig.CacheDir, "client.7z")));
         }
+
+        [Fact]
+        public void HeadlessInstall_DiskFullWhileUnpacking_Exits1_WithDiskError()
+        {
+            // data.grf leads to /dev/full, where every write fails as on a full disk.
+            Directory.CreateDirectory(dir);
+            Process.Start("ln", "-s /dev/full \"" + At("data.grf") + "\"").WaitForExit();
+            string line;
+            int code = HeadlessRunner.Run(Opt(null, "--install", "--skip-scan", "--free-bytes", "100000000000"), out line);
+            Assert.Equal(1, code);
+            Assert.Contains("Мало места на диске", line);
+        }
     }
 }

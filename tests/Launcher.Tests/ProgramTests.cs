@@ -12,6 +12,7 @@ namespace PelnoVio.Launcher.Tests
     /// The launcher's start: the merged options of both Program versions, the settings file, and
     /// the exe itself run as a user runs it (--help, --diag-only, the WinForms window's boot).
     /// </summary>
+    [Collection("launcher cache")]
     public class ProgramTests : IDisposable
     {
         readonly string root = Path.Combine(Path.GetTempPath(), "prog-tests-" + Guid.NewGuid().ToString("N"));
