@@ -313,7 +313,7 @@ namespace PelnoVio.Launcher
                     GfxFit.SetCompatLayer(exe, false, log);
                     // The native variant always runs non-fullscreen: the screen selection gets no
                     // config, so the user's fullscreen setting stays as it is.
-                    ApplyAutoScreen(installDir, opt, null, log);
+                    if (cfg == null || cfg.AutoScreen) ApplyAutoScreen(installDir, opt, null, log);
                     break;
                 case GfxVariant.Windowed:
                     // Оконный режим: wrapper-DLL, запасные настройки экрана и режим совместимости для exe.
@@ -328,7 +328,7 @@ namespace PelnoVio.Launcher
                     GfxFit.EnableWrappers(installDir, true, log);
                     GfxFit.SetCompatLayer(exe, false, log);
                     GfxFit.EnsureDgVoodoo(installDir, variant, log, out gname);
-                    ApplyAutoScreen(installDir, opt, cfg, log);
+                    if (cfg == null || cfg.AutoScreen) ApplyAutoScreen(installDir, opt, cfg, log);
                     break;
             }
             GfxFit.EnsureRegistry(log, out gname);
@@ -491,6 +491,7 @@ namespace PelnoVio.Launcher
 
             res.ElapsedMs = (int)total.ElapsedMilliseconds;
             res.Ok = false;
+            if (cancelled != null && cancelled()) res.Cancelled = true;
             res.DiagPath = Diag.Path(installDir);
             res.ErrorText = "Не удалось запустить игру на этом компьютере";
             // Reached after all variants fail or on cancellation; the failure text is set in both

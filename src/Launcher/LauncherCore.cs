@@ -627,8 +627,8 @@ namespace PelnoVio.Launcher
                     Ui(() =>
                     {
                         Log.Info("по кнопке закрываем игру");
-                        GameLauncher.KillStale(installDir, s => Log.Info(s));
-                        // All game tracking is reset, whatever KillStale managed to close.
+                        GameLauncher.KillAll(installDir, s => Log.Info(s));
+                        // All game tracking is reset, whatever KillAll managed to close.
                         gamePid = 0; gameWindowTitle = ""; gameLaunched = false; gameResponsive = true;
                         opLabel = "Игра закрыта"; opSub = "можно запустить заново";
                         Push();
@@ -669,10 +669,10 @@ namespace PelnoVio.Launcher
 
         private void Retry()
         {
-            // Retry picks its action by matching the error text. The "Сервер игры" message re-runs
-            // the whole boot, and any message containing "файл" reinstalls. Rewording these error
-            // strings changes what "Повторить" does.
-            if (errorText != null && errorText.IndexOf("Сервер игры", StringComparison.Ordinal) >= 0)
+            // Retry picks its action by matching the error text. The "Сервер игры" and "сайтом игры"
+            // messages re-run the whole boot, and any message containing "файл" reinstalls.
+            // Rewording these error strings changes what "Повторить" does.
+            if (errorText != null && (errorText.IndexOf("Сервер игры", StringComparison.Ordinal) >= 0 || errorText.IndexOf("сайтом игры", StringComparison.Ordinal) >= 0))
             { started = false; Boot(); return; }
             if (!installed) { StartInstall(); return; }
             if (errorText != null && errorText.IndexOf("файл", StringComparison.OrdinalIgnoreCase) >= 0)
@@ -754,7 +754,7 @@ namespace PelnoVio.Launcher
                 // After extraction, hashes of the components on disk are recorded. Later FetchList
                 // calls then read them from the manifest instead of hashing large files again.
                 // Failures per file are ignored.
-                foreach (var c in manifest.Components)
+                if (manifest != null) foreach (var c in manifest.Components)
                 {
                     string local = Path.Combine(installDir, c.Target);
                     try { if (File.Exists(local)) Installer.SetManifestComponent(installDir, c.Name, Hasher.Sha256(local, null, ct), new FileInfo(local).Length); } catch { }
@@ -1553,7 +1553,7 @@ namespace PelnoVio.Launcher
 
         private void SetPath(string path)
         {
-            if (string.IsNullOrEmpty(path)) return;
+            if (string.IsNullOrEmpty(path) || busy) return;
             // The folder is normalized before it is saved, so the config and installed-state
             // checks all use the same form.
             installDir = Installer.NormalizePath(path);

@@ -2789,14 +2789,14 @@ namespace PelnoVio.Launcher
                 try
                 {
                     string exe = Updater.Download(opt, manifest.Launcher);
+                    // Apply runs here, before Close, so a failed exe swap reaches the catch below
+                    // and the launcher quits right after handing it off.
+                    Updater.Apply(exe);
                     Ui(() =>
                     {
                         opStatus = "Лаунчер обновится и перезапустится";
                         opDetail = "новый файл скачан и проверен";
                         Invalidate();
-                        // Apply runs on the UI thread just before Close, so the launcher quits
-                        // right after handing off the exe swap.
-                        Updater.Apply(exe);
                         Log.Info("перезапуск для замены exe");
                         Close();
                     });

@@ -126,7 +126,7 @@ namespace PelnoVio.Launcher4 {
                     string suSt = ServerProbe.Ensure(cfg, true, out su);
                     if (!string.IsNullOrEmpty(suSt)) Log.Info(suSt);
                 }
-                ClientInfo.Write(cfg);
+                u.Apply(false);
                 Say("clientinfo.xml: " + cfg.ServerAddress);
                 Report(o, new Dictionary<string, object> {
                     {"mode", o.Mode},

@@ -4,7 +4,8 @@ namespace PelnoVio.Launcher4 {
 	/// <summary>
 	/// Файлы в папке клиента, которые обновление не качает, не заменяет и не удаляет: настройки
 	/// игрока (savedata\OptionInfo.lua и маркер версии), Ragexe.exe (его подставляет ClientExe из
-	/// files\), служебные файлы лаунчера, папка бота, бэкапы savedata и скриншоты.
+	/// files\), служебные файлы лаунчера, папка бота, бэкапы savedata и скриншоты, а также папки
+	/// лаунчеров в LocalAppData\PelnoVio — она же папка клиента по умолчанию.
 	/// </summary>
 	public static class Protection {
 		static readonly string[] Files = {
@@ -16,11 +17,13 @@ namespace PelnoVio.Launcher4 {
 			".launcher-release.json"
 		};
 
-		/// <summary>Начала путей: папки целиком (bot\, screenshot\) и savedata-backup-*.</summary>
+		/// <summary>Начала путей: папки целиком (bot\, screenshot\, папки лаунчеров) и savedata-backup-*.</summary>
 		static readonly string[] Prefixes = {
 			"bot\\",
 			"screenshot\\",
-			"savedata-backup-"
+			"savedata-backup-",
+			"webview2\\", "launcher4\\", "logs\\",
+			"cache\\", "tools\\", "diagnostics\\", "update\\", "v2\\"
 		};
 
 		/// <summary>Путь относительно папки клиента; слеши и регистр не важны.</summary>

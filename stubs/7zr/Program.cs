@@ -1,7 +1,7 @@
 // Stand-in for 7-Zip's 7zr.exe (the real one is a Windows binary and cannot run here).
 // Understands what the launcher's SevenZip.cs passes:
 //   7zr                                   -> usage text, exit 0
-//   7zr x <archive> -o<dir> -y -bsp1 -bso1 -bse1
+//   7zr x <archive> -o<dir> -y -bsp1 -bso1 -bse2
 //                                         -> extracts via SharpCompress, prints "N% - name" lines,
 //                                            "Everything is Ok", exit 0; on failure "ERROR: ..." and exit 2
 //   7zr a <args...>                       -> SharpCompress writes no 7z: handed on with its arguments to

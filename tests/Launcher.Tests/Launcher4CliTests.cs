@@ -135,9 +135,13 @@ namespace PelnoVio.Launcher4.Tests
             Assert.True(File.Exists(At("data.grf")));
             Assert.False(File.Exists(At("data\\msgstringtable.txt")));
 
-            u.Plan = null;
-            data.Clear();
-            u.Apply(false);
+            // Nothing to fetch: the mode still finishes the update through Apply.
+            Dictionary<string, object> list = ReadJson(Path.Combine(site.Root, "components.json"));
+            foreach (Dictionary<string, object> c in (object[])list["components"]) if ((string)c["id"] == "data") c["files"] = new object[0];
+            string trimmed = Path.Combine(site.Root, "trim-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(trimmed);
+            File.WriteAllText(Path.Combine(trimmed, "components.json"), new JavaScriptSerializer().Serialize(list));
+            Assert.Equal(0, Cli.Run(CliOptions.Parse(new[] { "update", "--dir", dir, "--base-url", site.BaseUrl + Path.GetFileName(trimmed) + "/", "--profile", "staging", "--no-shortcuts", "--quiet" })));
             Assert.False(File.Exists(At("data\\luafiles514\\lua files\\datainfo\\jobname.lub")));
         }
 

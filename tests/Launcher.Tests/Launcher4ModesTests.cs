@@ -42,6 +42,9 @@ namespace PelnoVio.Launcher4.Tests
             File.WriteAllText(At("data\\extra\\old.txt"), "extra");
             Directory.CreateDirectory(At("bot"));
             File.WriteAllText(At("bot\\accounts.json"), "[]");
+            // The default client folder is the launchers' own folder too.
+            Directory.CreateDirectory(At("logs"));
+            File.WriteAllText(At("logs\\launcher.log"), "log");
 
             RepairResult r = Repair.Run(cfg, new UpdateStatus(), delegate { });
 
@@ -53,6 +56,7 @@ namespace PelnoVio.Launcher4.Tests
             Assert.False(File.Exists(At("data\\extra\\old.txt")));
             Assert.Equal("extra", File.ReadAllText(Path.Combine(r.QuarantineDir, "data", "extra", "old.txt")));
             Assert.True(File.Exists(At("bot\\accounts.json")));
+            Assert.True(File.Exists(At("logs\\launcher.log")));
         }
 
         [Fact]

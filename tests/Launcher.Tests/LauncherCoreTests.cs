@@ -86,6 +86,26 @@ namespace PelnoVio.Launcher.Tests
         }
 
         [Fact]
+        public void Retry_AfterTheSiteWasUnreachable_BootsAgain()
+        {
+            Options opt = Offline();
+            File.Move(opt.Source, opt.Source + ".later");
+            LauncherCore core = NewCore(opt);
+            core.Boot();
+            DateTime until = DateTime.Now.AddSeconds(20);
+            while (DateTime.Now < until && Last("status") == null) Thread.Sleep(50);
+            Assert.Contains("сайтом игры", J.Str(J.ObjOrNull(Last("state"), "error"), "text", ""));
+
+            File.Move(opt.Source + ".later", opt.Source);
+            lock (sent) sent.Clear();
+            core.Command("{\"cmd\":\"retry\"}");
+            until = DateTime.Now.AddSeconds(20);
+            while (DateTime.Now < until && Last("status") == null) Thread.Sleep(50);
+            Assert.Null(J.ObjOrNull(Last("state"), "error"));
+            Assert.Equal("install", J.Str(J.ObjOrNull(Last("state"), "primary"), "mode", ""));
+        }
+
+        [Fact]
         public void ToggleOpt_FlipsTheOptionInStateAndConfig()
         {
             LauncherCore core = NewCore(Offline());

@@ -176,6 +176,37 @@ namespace PelnoVio.Launcher.Tests
         }
 
         [Fact]
+        public void Install_WithoutManifest_StillEndsReady()
+        {
+            LauncherCore core = Boot(Opt(site.Url("a/launcher/none.json"), "--skip-scan"));
+            Assert.Equal("notInstalled", J.Str(Idle(core), "phase", ""));
+            Dictionary<string, object> s = Do(core, "primary");
+            Assert.Null(J.ObjOrNull(s, "error"));
+            Assert.Equal("play", Mode(s));
+        }
+
+        [Fact]
+        public void Launch_WithAutoFitOff_KeepsThePlayersScreenSettings()
+        {
+            Install();
+            string lua = At("savedata\\OptionInfo.lua");
+            File.WriteAllText(lua, Regex.Replace(File.ReadAllText(lua), "\\[\"WIDTH\"\\] = \\d+", "[\"WIDTH\"] = 1000"));
+            string mine = File.ReadAllText(lua);
+            AppConfig saved = AppConfig.Load();
+            AppConfig cfg = AppConfig.Load();
+            cfg.AutoScreen = false;
+            LaunchResult r = null;
+            try { r = GameLauncher.Run(dir, Opt(null, "--gfx-variant", "d3d11", "--launch-timeout", "20"), cfg, null, null, null); }
+            finally
+            {
+                saved.Save();
+                if (r != null && r.Pid > 0) try { Process.GetProcessById(r.Pid).Kill(); } catch { }
+            }
+            Assert.True(r.Ok);
+            Assert.Equal(mine, File.ReadAllText(lua));
+        }
+
+        [Fact]
         public void CheckFiles_AfterComponentDeleted_ShowsRepairError_AndRepairBringsItBack()
         {
             Install();
